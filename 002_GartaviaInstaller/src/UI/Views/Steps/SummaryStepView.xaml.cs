@@ -1,0 +1,15 @@
+using System.Windows.Controls;
+
+namespace Gartavia.Installer.UI.Views.Steps
+{
+    public partial class SummaryStepView : UserControl
+    {
+        /// <summary>
+        /// Code-behind only loads the XAML; the view binds to its DataContext.
+        /// </summary>
+        public SummaryStepView()
+        {
+            InitializeComponent();
+        }
+    }
+}
