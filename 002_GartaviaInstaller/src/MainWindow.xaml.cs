@@ -77,9 +77,11 @@ namespace Gartavia.Installer
                 }
                 else
                 {
-                    // Closing is allowed here; any rollback has to be driven by whoever observes
-                    // the close.
+                    // The window stays open while CancelCommand signals the token, gives the
+                    // pipeline time to roll back and then closes it.
+                    e.Cancel = true;
                     _logger.Warning("Cancelamento de instalação em andamento solicitado pelo usuário na janela.");
+                    _viewModel.CancelCommand.Execute(null);
                 }
             }
             else

@@ -179,9 +179,10 @@ public sealed class UninstallationEngine
                         // Passing false means an absent key does not throw. The counter grows
                         // whenever the Uninstall key opens, whether or not the product key was
                         // there.
-                        uninstallRoot.DeleteSubKeyTree("Gartavia", false);
+                        // The manifest's Key ends with the product key name written by the installer.
+                        uninstallRoot.DeleteSubKeyTree(regEntry.Key[(regEntry.Key.LastIndexOf('\\') + 1)..], false);
                         registryKeysRemoved++;
-                        _logger.Info($"Chave de registro do Gartavia removida com sucesso ({regEntry.Root}).");
+                        _logger.Info($"Chave de registro do Gartavia removida com sucesso ({regEntry.Key}).");
                     }
                 }
             }

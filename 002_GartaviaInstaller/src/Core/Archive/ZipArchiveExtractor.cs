@@ -165,17 +165,26 @@ public sealed class ZipArchiveExtractor : IZipArchiveExtractor
             string? parentDir = Path.GetDirectoryName(targetPath);
             if (!string.IsNullOrEmpty(parentDir) && !Directory.Exists(parentDir))
             {
-                Directory.CreateDirectory(parentDir);
-                // A rollback step is registered only for the first missing parent level; higher
-                // levels created by the same call have no undo step.
-                _rollbackEngine?.RegisterAction(() =>
+                // Every missing level gets its own rollback step, outermost first, so rollback
+                // (newest first) removes the deepest folder before its parent.
+                var missingDirs = new Stack<string>();
+                for (string? dir = parentDir; !string.IsNullOrEmpty(dir) && !Directory.Exists(dir); dir = Path.GetDirectoryName(dir))
                 {
-                    if (Directory.Exists(parentDir) && !Directory.EnumerateFileSystemEntries(parentDir).Any())
+                    missingDirs.Push(dir);
+                }
+
+                Directory.CreateDirectory(parentDir);
+                foreach (string createdDir in missingDirs)
+                {
+                    _rollbackEngine?.RegisterAction(() =>
                     {
-                        Directory.Delete(parentDir);
-                    }
-                    return Task.CompletedTask;
-                }, $"Remover diretório de pacote criado: {parentDir}");
+                        if (Directory.Exists(createdDir) && !Directory.EnumerateFileSystemEntries(createdDir).Any())
+                        {
+                            Directory.Delete(createdDir);
+                        }
+                        return Task.CompletedTask;
+                    }, $"Remover diretório de pacote criado: {createdDir}");
+                }
             }
 
             // Extrair o arquivo isoladamente usando ExtractToFile nativa do .NET

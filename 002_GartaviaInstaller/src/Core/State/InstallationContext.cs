@@ -35,7 +35,7 @@ namespace Gartavia.Installer.Core.State
         /// <summary>
         /// Indica se a instalação está em fase de processamento irreversível.
         /// </summary>
-        public bool IsInstallationActive => CurrentProgress.Phase is > Shared.Models.InstallationPhase.None and < Shared.Models.InstallationPhase.Completed;
+        public bool IsInstallationActive => CurrentProgress.Phase is > Shared.Models.InstallationPhase.Pending and < Shared.Models.InstallationPhase.Completed;
 
         /// <summary>
         /// Opções configuradas pelo utilizador no passo de localização e componentes.

@@ -1,4 +1,3 @@
-using Gartavia.Shared.Abstractions;
 using Gartavia.Shared.Logging;
 using Gartavia.Shared.Models;
 using Gartavia.Shared.Utilities;

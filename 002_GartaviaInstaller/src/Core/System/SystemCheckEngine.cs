@@ -18,6 +18,16 @@ public sealed class SystemCheckEngine : ISystemCheckEngine
     private readonly ITempStorageManager _tempStorageManager;
     private readonly IStructuredLogger _logger;
 
+    /// <summary>
+    /// Endereço sondado primeiro na verificação de conectividade (padrão: 1.1.1.1).
+    /// </summary>
+    public string PrimaryProbeAddress { get; set; } = "1.1.1.1";
+
+    /// <summary>
+    /// Endereço sondado por TCP na porta 53 quando a primeira sonda falha (padrão: 8.8.8.8).
+    /// </summary>
+    public string SecondaryProbeAddress { get; set; } = "8.8.8.8";
+
     public SystemCheckEngine(ITempStorageManager tempStorageManager, IStructuredLogger logger)
     {
         _tempStorageManager = tempStorageManager ?? throw new ArgumentNullException(nameof(tempStorageManager));
@@ -113,7 +123,7 @@ public sealed class SystemCheckEngine : ISystemCheckEngine
         };
     }
 
-    private static async Task<bool> CheckInternetConnectivityAsync(CancellationToken cancellationToken)
+    private async Task<bool> CheckInternetConnectivityAsync(CancellationToken cancellationToken)
     {
         try
         {
@@ -123,7 +133,7 @@ public sealed class SystemCheckEngine : ISystemCheckEngine
             cts.CancelAfter(TimeSpan.FromSeconds(3));
 
             // Primeira tentativa: Cloudflare DNS resolution
-            var addresses = await Dns.GetHostAddressesAsync("1.1.1.1", cts.Token);
+            var addresses = await Dns.GetHostAddressesAsync(PrimaryProbeAddress, cts.Token);
             return addresses is not null && addresses.Length > 0;
         }
         catch
@@ -134,7 +144,7 @@ public sealed class SystemCheckEngine : ISystemCheckEngine
                 using var client = new TcpClient();
                 // ConnectAsync is not given the token, so on cancel or timeout the connect keeps
                 // running until the client is disposed.
-                var connectTask = client.ConnectAsync("8.8.8.8", 53);
+                var connectTask = client.ConnectAsync(SecondaryProbeAddress, 53);
                 // Cancellation makes the delay task end as canceled; WhenAny still returns it, so
                 // the result is false rather than an exception.
                 var completed = await Task.WhenAny(connectTask, Task.Delay(3000, cancellationToken));

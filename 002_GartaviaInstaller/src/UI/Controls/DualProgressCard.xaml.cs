@@ -56,8 +56,8 @@ namespace Gartavia.Installer.UI.Controls
                     ExtractionMetricsGrid.Visibility = Visibility.Collapsed;
 
                     // Quantitativos
-                    var transferred = ByteSizeFormatter.Format(report.DownloadedBytes);
-                    var total = ByteSizeFormatter.Format(report.TotalBytes);
+                    var transferred = ByteSizeFormatter.FormatBytes(report.DownloadedBytes);
+                    var total = ByteSizeFormatter.FormatBytes(report.TotalBytes);
                     TransferredBytesText.Text = $"{transferred} / {total}";
 
                     // Velocidade

@@ -43,7 +43,7 @@ namespace Gartavia.Installer.UI.Views.Steps
                 // A drive that is not ready leaves the previous text unchanged.
                 if (drive.IsReady)
                 {
-                    AvailableSpaceText.Text = ByteSizeFormatter.Format(drive.AvailableFreeSpace);
+                    AvailableSpaceText.Text = ByteSizeFormatter.FormatBytes(drive.AvailableFreeSpace);
                 }
             }
             catch
