@@ -172,15 +172,16 @@ public sealed class UninstallationEngine
             {
                 // Any root other than "HKLM", compared case-insensitively, is treated as HKCU.
                 RegistryKey root = StringComparer.OrdinalIgnoreCase.Equals(regEntry.Root, "HKLM") ? Registry.LocalMachine : Registry.CurrentUser;
+                // The manifest's Key ends with the product key name written by the installer.
+                string productKeyName = regEntry.Key[(regEntry.Key.LastIndexOf('\\') + 1)..];
                 using (RegistryKey? uninstallRoot = root.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall", true))
                 {
-                    if (uninstallRoot != null)
+                    if (uninstallRoot != null && productKeyName.Length > 0)
                     {
                         // Passing false means an absent key does not throw. The counter grows
                         // whenever the Uninstall key opens, whether or not the product key was
                         // there.
-                        // The manifest's Key ends with the product key name written by the installer.
-                        uninstallRoot.DeleteSubKeyTree(regEntry.Key[(regEntry.Key.LastIndexOf('\\') + 1)..], false);
+                        uninstallRoot.DeleteSubKeyTree(productKeyName, false);
                         registryKeysRemoved++;
                         _logger.Info($"Chave de registro do Gartavia removida com sucesso ({regEntry.Key}).");
                     }
