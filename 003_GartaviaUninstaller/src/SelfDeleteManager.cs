@@ -30,8 +30,8 @@ public static class SelfDeleteManager
                 Arguments = $"/C timeout /T 3 /NOBREAK > NUL & rmdir /S /Q \"{fullDir}\"",
                 // The working directory must lie outside the folder, or cmd.exe would keep it in use.
                 WorkingDirectory = Path.GetTempPath(),
-                CreateNoWindow = true,
-                UseShellExecute = false,
+                // A hidden console window (not CreateNoWindow) gives timeout the console input it needs.
+                UseShellExecute = true,
                 WindowStyle = ProcessWindowStyle.Hidden
             };
 
