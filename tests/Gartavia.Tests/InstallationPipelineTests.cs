@@ -19,45 +19,10 @@ public class InstallationPipelineTests
         ["a/b/file.txt"] = "nested content",
     };
 
-    private sealed class Installer : IDisposable
-    {
-        public TempFolder Temp { get; } = new();
-        public RecordingRegistryManager Registry { get; } = new();
-        public ServiceProvider Services { get; }
-        public string Target { get; }
-        public string Zip { get; }
-
-        public Installer()
-        {
-            Services = TestSupport.BuildInstallerServices(Temp.Combine("installer.log"), Registry);
-            Target = Temp.Combine("Gartavia_Client");
-            Zip = TestSupport.CreateZip(Temp.Combine("package.zip"), Package);
-        }
-
-        public InstallationContext Context => Services.GetRequiredService<InstallationContext>();
-        public InstallerStateMachine StateMachine => Services.GetRequiredService<InstallerStateMachine>();
-
-        /// <summary>
-        /// Parses the command line the way App.OnStartup does and runs the pipeline.
-        /// </summary>
-        public Task RunAsync(string[] extraArgs, IProgress<InstallationProgressReport>? progress = null, CancellationToken token = default)
-        {
-            InstallerCliOptions.Parse(["/silent", $"/dir={Target}", "/desktopshortcut=false", "/startmenushortcut=false", .. extraArgs])
-                .ApplyTo(Context.Options);
-            return Services.GetRequiredService<IInstallationPipeline>().ExecuteAsync(progress, token);
-        }
-
-        public void Dispose()
-        {
-            Services.Dispose();
-            Temp.Dispose();
-        }
-    }
-
     [Fact]
     public async Task SilentInstall_FromLocalPackage_InstallsFilesManifestAndUninstaller()
     {
-        using var installer = new Installer();
+        using var installer = new Installer(Package);
         string sessionTemp = installer.Services.GetRequiredService<ITempStorageManager>().SessionTempDirectory;
 
         await installer.RunAsync([$"/package={installer.Zip}"]);
@@ -80,7 +45,7 @@ public class InstallationPipelineTests
     [Fact]
     public async Task Install_FromHttpUrl_WithPublishedHash_Completes()
     {
-        using var installer = new Installer();
+        using var installer = new Installer(Package);
         byte[] body = File.ReadAllBytes(installer.Zip);
         using var server = new PackageServer(body);
         installer.Context.Options.PackageUrl = server.BaseUrl + "GartaviaPackage.zip";
@@ -105,7 +70,7 @@ public class InstallationPipelineTests
     [InlineData("missing.zip", "", typeof(HttpRequestException))]
     public async Task Install_FromHttpUrl_IsRefused_OnWrongOrMissingHash_OrHttpError(string path, string publishedHash, Type expected)
     {
-        using var installer = new Installer();
+        using var installer = new Installer(Package);
         using var server = new PackageServer(File.ReadAllBytes(installer.Zip));
         installer.Context.Options.PackageUrl = server.BaseUrl + path;
         installer.Context.RemoteMetadata.Package.Sha256 = publishedHash;
@@ -120,7 +85,7 @@ public class InstallationPipelineTests
     [Fact]
     public async Task FailureAfterExtraction_RollsBackEverything()
     {
-        using var installer = new Installer();
+        using var installer = new Installer(Package);
         installer.Registry.FailWith = new InvalidOperationException("Registro indisponível");
 
         var error = await Assert.ThrowsAsync<InvalidOperationException>(() => installer.RunAsync([$"/package={installer.Zip}"]));
@@ -133,7 +98,7 @@ public class InstallationPipelineTests
     [Fact]
     public async Task Cancellation_DuringExtraction_RollsBackAndReturnsToWelcome()
     {
-        using var installer = new Installer();
+        using var installer = new Installer(Package);
         installer.Context.Options.TargetDirectory = installer.Target;
         while (installer.StateMachine.CurrentStep != InstallerStep.Installing)
         {
@@ -155,7 +120,7 @@ public class InstallationPipelineTests
     [Fact]
     public async Task RunningGartavia_InTarget_StopsInstall_UnlessForced()
     {
-        using var installer = new Installer();
+        using var installer = new Installer(Package);
         Directory.CreateDirectory(installer.Target);
         string exe = Path.Combine(installer.Target, "Gartavia");
         File.Copy("/bin/sleep", exe);

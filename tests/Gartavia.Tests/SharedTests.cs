@@ -1,8 +1,5 @@
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using Gartavia.Installer.Core.CommandLine;
-using Gartavia.Installer.Core.Pipeline;
-using Gartavia.Installer.Core.State;
 using Gartavia.Shared.Logging;
 using Gartavia.Shared.Maintenance;
 using Gartavia.Shared.Models;
@@ -67,19 +64,15 @@ public class SharedTests
     [Fact]
     public async Task Uninstall_RemovesWhatTheManifestLists_AndFailsWithoutManifest()
     {
-        using var temp = new TempFolder();
-        using var services = TestSupport.BuildInstallerServices(temp.Combine("installer.log"), new RecordingRegistryManager());
-        string target = temp.Combine("Gartavia_Client");
-        string zip = TestSupport.CreateZip(temp.Combine("package.zip"), new Dictionary<string, string>
+        using var installer = new Installer(new Dictionary<string, string>
         {
             ["Gartavia.exe"] = "launcher",
             ["data/nested/config.json"] = "{}",
         });
-        InstallerCliOptions.Parse(["/silent", $"/dir={target}", $"/package={zip}", "/desktopshortcut=false", "/startmenushortcut=false"])
-            .ApplyTo(services.GetRequiredService<InstallationContext>().Options);
-        await services.GetRequiredService<IInstallationPipeline>().ExecuteAsync();
+        string target = installer.Target;
+        await installer.RunAsync([$"/package={installer.Zip}"]);
         File.WriteAllText(Path.Combine(target, "data", "user.txt"), "meu");
-        var engine = new UninstallationEngine(services.GetRequiredService<IStructuredLogger>());
+        var engine = new UninstallationEngine(installer.Services.GetRequiredService<IStructuredLogger>());
 
         UninstallationResult result = await engine.UninstallAsync(target);
 

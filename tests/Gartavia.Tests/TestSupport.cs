@@ -2,6 +2,7 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
 using Gartavia.Installer.Core.Archive;
+using Gartavia.Installer.Core.CommandLine;
 using Gartavia.Installer.Core.Engines;
 using Gartavia.Installer.Core.Engines.Interfaces;
 using Gartavia.Installer.Core.Network;
@@ -10,6 +11,7 @@ using Gartavia.Installer.Core.State;
 using Gartavia.Installer.Core.System;
 using Gartavia.Installer.Security;
 using Gartavia.Shared.Logging;
+using Gartavia.Shared.Models;
 using Gartavia.Shared.Processes;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -54,6 +56,44 @@ public sealed class RecordingRegistryManager : IWindowsRegistryManager
 public sealed class InlineProgress<T>(Action<T> handler) : IProgress<T>
 {
     public void Report(T value) => handler(value);
+}
+
+/// <summary>
+/// The installer's services, a target folder and a package, in one temp folder.
+/// </summary>
+public sealed class Installer : IDisposable
+{
+    public TempFolder Temp { get; } = new();
+    public RecordingRegistryManager Registry { get; } = new();
+    public ServiceProvider Services { get; }
+    public string Target { get; }
+    public string Zip { get; }
+
+    public Installer(IDictionary<string, string> package)
+    {
+        Services = TestSupport.BuildInstallerServices(Temp.Combine("installer.log"), Registry);
+        Target = Temp.Combine("Gartavia_Client");
+        Zip = TestSupport.CreateZip(Temp.Combine("package.zip"), package);
+    }
+
+    public InstallationContext Context => Services.GetRequiredService<InstallationContext>();
+    public InstallerStateMachine StateMachine => Services.GetRequiredService<InstallerStateMachine>();
+
+    /// <summary>
+    /// Parses the command line the way App.OnStartup does and runs the pipeline.
+    /// </summary>
+    public Task RunAsync(string[] extraArgs, IProgress<InstallationProgressReport>? progress = null, CancellationToken token = default)
+    {
+        InstallerCliOptions.Parse(["/silent", $"/dir={Target}", "/desktopshortcut=false", "/startmenushortcut=false", .. extraArgs])
+            .ApplyTo(Context.Options);
+        return Services.GetRequiredService<IInstallationPipeline>().ExecuteAsync(progress, token);
+    }
+
+    public void Dispose()
+    {
+        Services.Dispose();
+        Temp.Dispose();
+    }
 }
 
 public static class TestSupport
