@@ -117,7 +117,7 @@ public class InstallerRulesTests
     }
 
     [Fact]
-    public async Task SystemCheck_OnOneDrive_NeedsDownloadPlusContentPlusOneMargin()
+    public async Task SystemCheck_WithoutNetwork_IsOffline_AndOnOneDrive_NeedsDownloadPlusContentPlusOneMargin()
     {
         using var temp = new TempFolder();
         using var logger = new StructuredFileLogger(temp.Combine("installer.log"));
@@ -127,8 +127,9 @@ public class InstallerRulesTests
 
         var fits = await engine.PerformCheckAsync(temp.Path, 1024, 1024);
         Assert.True(fits.HasSufficientDiskSpace);
-        Assert.True(fits.IsInternetAvailable);
-        Assert.True(fits.CanProceed);
+        // Nothing answers on 127.0.0.1:53, so the machine counts as offline.
+        Assert.False(fits.IsInternetAvailable);
+        Assert.Equal("Sem conexão ativa com a internet para download do pacote da aplicação.", fits.FailureReason);
 
         // Each half fits with its own margin; together with one margin they do not.
         long half = available / 2;

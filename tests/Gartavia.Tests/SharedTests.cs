@@ -37,7 +37,15 @@ public class SharedTests
         Directory.CreateDirectory(install);
         File.WriteAllText(Path.Combine(install, "Gartavia.exe"), "v1.9");
         File.WriteAllText(Path.Combine(install, "config.user.json"), "{ \"mine\": true }");
-        var current = new InstallationManifest { Product = "Gartavia Client", Version = "1.9.0" };
+        File.WriteAllText(Path.Combine(install, "Gartavia.dll"), "unchanged");
+        var current = new InstallationManifest
+        {
+            Product = "Gartavia Client",
+            Version = "1.9.0",
+            Files = [new() { RelativePath = "Gartavia.exe", Sha256 = TestSupport.Sha256OfText("v1.9") },
+                     new() { RelativePath = "Gartavia.dll", Sha256 = TestSupport.Sha256OfText("unchanged") },
+                     new() { RelativePath = "config.user.json" }],
+        };
         File.WriteAllText(Path.Combine(install, "manifest.json"), JsonSerializer.Serialize(current));
         var remote = new PackageMetadata { Version = "1.10.0" };
         string zip = TestSupport.CreateZip(temp.Combine("update.zip"), new Dictionary<string, string>
@@ -56,9 +64,9 @@ public class SharedTests
         Assert.False(File.Exists(temp.Combine("escaped.txt")));
         var manifest = JsonSerializer.Deserialize<InstallationManifest>(File.ReadAllText(Path.Combine(install, "manifest.json")))!;
         Assert.Equal("1.10.0", manifest.Version);
-        var file = Assert.Single(manifest.Files);
-        Assert.Equal("Gartavia.exe", file.RelativePath);
-        Assert.Equal(TestSupport.Sha256OfText("v1.10"), file.Sha256);
+        // Files the package leaves alone or that are preserved keep their entries.
+        Assert.Equal(["Gartavia.dll", "Gartavia.exe", "config.user.json"], manifest.Files.Select(f => f.RelativePath).Order(StringComparer.Ordinal));
+        Assert.Equal(TestSupport.Sha256OfText("v1.10"), manifest.Files.Single(f => f.RelativePath == "Gartavia.exe").Sha256);
     }
 
     [Fact]
@@ -72,13 +80,26 @@ public class SharedTests
         string target = installer.Target;
         await installer.RunAsync([$"/package={installer.Zip}"]);
         File.WriteAllText(Path.Combine(target, "data", "user.txt"), "meu");
+        // A desktop shortcut sits in a shared folder; the Start-menu one in a folder of its own.
+        string desktop = Directory.CreateDirectory(installer.Temp.Combine("Desktop")).FullName;
+        string startMenuFolder = Directory.CreateDirectory(installer.Temp.Combine("Programs", "Gartavia Client")).FullName;
+        string manifestPath = Path.Combine(target, "manifest.json");
+        var manifest = JsonSerializer.Deserialize<InstallationManifest>(File.ReadAllText(manifestPath))!;
+        foreach (string folder in new[] { desktop, startMenuFolder })
+        {
+            File.WriteAllText(Path.Combine(folder, "Gartavia Client.lnk"), "lnk");
+            manifest.Shortcuts.Add(new ShortcutInfo { Location = Path.Combine(folder, "Gartavia Client.lnk") });
+        }
+        File.WriteAllText(manifestPath, JsonSerializer.Serialize(manifest));
         var engine = new UninstallationEngine(installer.Services.GetRequiredService<IStructuredLogger>());
 
         UninstallationResult result = await engine.UninstallAsync(target);
 
         Assert.True(result.IsSuccess);
         Assert.Equal(2, result.FilesRemovedCount);
-        Assert.Equal(0, result.ShortcutsRemovedCount);
+        Assert.Equal(2, result.ShortcutsRemovedCount);
+        Assert.True(Directory.Exists(desktop));
+        Assert.False(Directory.Exists(startMenuFolder));
         Assert.False(File.Exists(Path.Combine(target, "Gartavia.exe")));
         Assert.False(Directory.Exists(Path.Combine(target, "data", "nested")));
         Assert.False(File.Exists(Path.Combine(target, "manifest.json")));

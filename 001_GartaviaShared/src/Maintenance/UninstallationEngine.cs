@@ -143,9 +143,11 @@ public sealed class UninstallationEngine
 
                     // Remove a pasta do atalho quando ela fica vazia
                     string? parentDir = Path.GetDirectoryName(shortcut.Location);
-                    // Only the shortcut's immediate parent folder is removed, and only when
-                    // nothing else is left in it.
-                    if (!string.IsNullOrEmpty(parentDir) && Directory.Exists(parentDir) && !Directory.EnumerateFileSystemEntries(parentDir).Any())
+                    // Only the shortcut's own folder, named like the shortcut (as the Start-menu
+                    // folder the installer creates), is removed, and only when nothing else is
+                    // left in it; a shared folder such as the desktop stays.
+                    if (!string.IsNullOrEmpty(parentDir) && Directory.Exists(parentDir) && !Directory.EnumerateFileSystemEntries(parentDir).Any()
+                        && string.Equals(Path.GetFileName(parentDir), Path.GetFileNameWithoutExtension(shortcut.Location), StringComparison.OrdinalIgnoreCase))
                     {
                         Directory.Delete(parentDir);
                         _logger.Info($"Pasta vazia de atalho removida: '{parentDir}'");
@@ -172,15 +174,16 @@ public sealed class UninstallationEngine
             {
                 // Any root other than "HKLM", compared case-insensitively, is treated as HKCU.
                 RegistryKey root = StringComparer.OrdinalIgnoreCase.Equals(regEntry.Root, "HKLM") ? Registry.LocalMachine : Registry.CurrentUser;
-                // The manifest's Key ends with the product key name written by the installer.
-                string productKeyName = regEntry.Key[(regEntry.Key.LastIndexOf('\\') + 1)..];
-                using (RegistryKey? uninstallRoot = root.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall", true))
+                // The manifest's Key is the full path the installer wrote, root name first, e.g.
+                // HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Uninstall\Gartavia Client.
+                string keyPath = regEntry.Key[(regEntry.Key.IndexOf('\\') + 1)..];
+                int nameSeparator = keyPath.LastIndexOf('\\');
+                string productKeyName = keyPath[(nameSeparator + 1)..];
+                using (RegistryKey? uninstallRoot = nameSeparator > 0 ? root.OpenSubKey(keyPath[..nameSeparator], true) : null)
                 {
-                    if (uninstallRoot != null && productKeyName.Length > 0)
+                    // Only a recorded key that is still there is deleted and counted.
+                    if (uninstallRoot != null && productKeyName.Length > 0 && uninstallRoot.GetSubKeyNames().Contains(productKeyName, StringComparer.OrdinalIgnoreCase))
                     {
-                        // Passing false means an absent key does not throw. The counter grows
-                        // whenever the Uninstall key opens, whether or not the product key was
-                        // there.
                         uninstallRoot.DeleteSubKeyTree(productKeyName, false);
                         registryKeysRemoved++;
                         _logger.Info($"Chave de registro do Gartavia removida com sucesso ({regEntry.Key}).");

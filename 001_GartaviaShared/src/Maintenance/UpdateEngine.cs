@@ -172,8 +172,8 @@ public sealed class UpdateEngine
                     }
 
                     // A preserved path is protected only if the file already exists; on first
-                    // arrival it is extracted and recorded. Skipped files are also left out of the
-                    // new manifest's file list.
+                    // arrival it is extracted and recorded. Skipped files keep their entry from
+                    // the current manifest.
                     if (isPreserved && File.Exists(destinationPath))
                     {
                         _logger.Info($"Preservando arquivo de usuário durante update: '{relativePath}'");
@@ -233,7 +233,12 @@ public sealed class UpdateEngine
                 Registry = currentManifest.Registry,
                 Directories = currentManifest.Directories,
                 Components = currentManifest.Components,
-                Files = updatedFiles
+                // Installed files that the package leaves unchanged or that were preserved keep
+                // their entries; each updated file replaces its earlier entry.
+                Files = currentManifest.Files
+                    .Where(f => !updatedFiles.Any(u => string.Equals(u.RelativePath, f.RelativePath, StringComparison.OrdinalIgnoreCase)))
+                    .Concat(updatedFiles)
+                    .ToList()
             };
 
             string updatedManifestJson = JsonSerializer.Serialize(updatedManifest, new JsonSerializerOptions { WriteIndented = true });

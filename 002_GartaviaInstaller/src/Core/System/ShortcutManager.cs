@@ -287,9 +287,13 @@ public sealed class ShortcutManager : IShortcutManager
         using var process = Process.Start(psi);
         if (process is not null)
         {
-            // WaitForExit's return value is ignored, so if the script is still running after 5 s,
-            // ExitCode throws InvalidOperationException instead of this method's IOException.
-            process.WaitForExit(5000);
+            // A script still running after 5 s is ended, so it cannot write an unlisted shortcut
+            // later; the shortcut then counts as failed with this method's IOException.
+            if (!process.WaitForExit(5000))
+            {
+                process.Kill();
+                process.WaitForExit();
+            }
             if (process.ExitCode == 0 && File.Exists(shortcutPath))
             {
                 _logger.Info($"Atalho criado com sucesso via contingência PowerShell: '{shortcutPath}'");

@@ -132,9 +132,11 @@ public sealed class SystemCheckEngine : ISystemCheckEngine
             // TCP fallback.
             cts.CancelAfter(TimeSpan.FromSeconds(3));
 
-            // Primeira tentativa: Cloudflare DNS resolution
-            var addresses = await Dns.GetHostAddressesAsync(PrimaryProbeAddress, cts.Token);
-            return addresses is not null && addresses.Length > 0;
+            // Primeira tentativa: TCP Socket Connection para Cloudflare DNS na porta 53 (resolver
+            // um IP literal devolve o próprio endereço sem usar a rede)
+            using var client = new TcpClient();
+            await client.ConnectAsync(PrimaryProbeAddress, 53, cts.Token);
+            return client.Connected;
         }
         catch
         {

@@ -299,9 +299,13 @@ namespace Gartavia.Installer.UI.ViewModels
             }
             catch (Exception ex)
             {
-                // On an exception the rows keep their previous values, which are the optimistic
-                // defaults on the first run.
+                // A check that could not run is not reported as passed: the internet and disk
+                // rows show it as not verified.
                 _logger.Error("Erro ao executar verificação assíncrona do sistema.", ex);
+                InternetCheckStatus = DiskSpaceCheckStatus = "Não verificado";
+                InternetCheckValid = DiskSpaceCheckValid = false;
+                IsSystemCheckPassed = false;
+                SystemCheckWarning = $"Não foi possível verificar o sistema: {ex.Message}";
             }
             finally
             {

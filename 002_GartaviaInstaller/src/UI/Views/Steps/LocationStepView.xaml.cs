@@ -39,7 +39,8 @@ namespace Gartavia.Installer.UI.Views.Steps
             {
                 // A relative path has no root and falls back to C:\; an invalid path throws and is
                 // handled below.
-                var drive = new DriveInfo(Path.GetPathRoot(TargetPathTextBox.Text) ?? "C:\\");
+                string? root = Path.GetPathRoot(TargetPathTextBox.Text);
+                var drive = new DriveInfo(string.IsNullOrEmpty(root) ? "C:\\" : root);
                 // A drive that is not ready leaves the previous text unchanged.
                 if (drive.IsReady)
                 {
