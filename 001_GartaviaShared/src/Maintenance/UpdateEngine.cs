@@ -216,6 +216,7 @@ public sealed class UpdateEngine
             }
 
             // 4. Atualizar o manifesto de instalação com os novos dados
+            var updatedPaths = updatedFiles.Select(u => u.RelativePath).ToHashSet(StringComparer.OrdinalIgnoreCase);
             var updatedManifest = new InstallationManifest
             {
                 Product = currentManifest.Product,
@@ -236,7 +237,7 @@ public sealed class UpdateEngine
                 // Installed files that the package leaves unchanged or that were preserved keep
                 // their entries; each updated file replaces its earlier entry.
                 Files = currentManifest.Files
-                    .Where(f => !updatedFiles.Any(u => string.Equals(u.RelativePath, f.RelativePath, StringComparison.OrdinalIgnoreCase)))
+                    .Where(f => !updatedPaths.Contains(f.RelativePath))
                     .Concat(updatedFiles)
                     .ToList()
             };
