@@ -59,31 +59,31 @@ public sealed class StructuredFileLogger : IStructuredLogger, IDisposable
         try
         {
             // Prioridade 1: ProgramData (If writable / Admin execution)
-            string programDataDir = Path.Combine(
+            string programDataLogPath = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                 "Gartavia",
                 "Logs",
                 "installer.log");
 
-            string? pdDir = Path.GetDirectoryName(programDataDir);
+            string? programDataLogDir = Path.GetDirectoryName(programDataLogPath);
             // An existing directory does not prove write access, so a probe file is actually
             // written and then deleted. The GUID name keeps concurrent probes from colliding.
-            if (!Directory.Exists(pdDir))
+            if (!Directory.Exists(programDataLogDir))
             {
-                Directory.CreateDirectory(pdDir!);
+                Directory.CreateDirectory(programDataLogDir!);
             }
 
             // Teste rápido de permissão de escrita no ProgramData
-            string testFile = Path.Combine(pdDir!, $".probe_{Guid.NewGuid():N}.tmp");
+            string testFile = Path.Combine(programDataLogDir!, $".probe_{Guid.NewGuid():N}.tmp");
             File.WriteAllText(testFile, "ok");
             File.Delete(testFile);
 
-            return programDataDir;
+            return programDataLogPath;
         }
         catch
         {
             // Prioridade 2: LocalApplicationData (Seguro contra MSIX sandbox que restringe ProgramData)
-            string localAppDataDir = Path.Combine(
+            string localAppDataLogPath = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 "Gartavia",
                 "Logs",
@@ -91,7 +91,7 @@ public sealed class StructuredFileLogger : IStructuredLogger, IDisposable
 
             // Any failure in the ProgramData attempt falls back here. This directory is not
             // created here; the constructor creates it.
-            return localAppDataDir;
+            return localAppDataLogPath;
         }
     }
 

@@ -85,7 +85,7 @@ public sealed class UninstallationEngine
 
         // Progress spans all three phases together. With 8 files, 1 shortcut and 1 registry entry,
         // each item advances the bar by 10%.
-        int totalFiles = manifest.Files.Count + manifest.Shortcuts.Count + manifest.Registry.Count;
+        int totalItems = manifest.Files.Count + manifest.Shortcuts.Count + manifest.Registry.Count;
         int processedItems = 0;
 
         int filesRemoved = 0;
@@ -121,7 +121,7 @@ public sealed class UninstallationEngine
             }
 
             processedItems++;
-            ReportProgress(progress, processedItems, totalFiles, $"Removendo arquivos: {Path.GetFileName(absoluteFilePath)}");
+            ReportProgress(progress, processedItems, totalItems, $"Removendo arquivos: {Path.GetFileName(absoluteFilePath)}");
         }
 
         // -------------------------------------------------------------------------
@@ -160,7 +160,7 @@ public sealed class UninstallationEngine
             }
 
             processedItems++;
-            ReportProgress(progress, processedItems, totalFiles, $"Removendo atalhos do sistema...");
+            ReportProgress(progress, processedItems, totalItems, $"Removendo atalhos do sistema...");
         }
 
         // -------------------------------------------------------------------------
@@ -196,7 +196,7 @@ public sealed class UninstallationEngine
             }
 
             processedItems++;
-            ReportProgress(progress, processedItems, totalFiles, "Limpando registros do Windows...");
+            ReportProgress(progress, processedItems, totalItems, "Limpando registros do Windows...");
         }
 
         // -------------------------------------------------------------------------

@@ -106,8 +106,8 @@ public sealed class ZipArchiveExtractor : IZipArchiveExtractor
         using var archive = ZipFile.OpenRead(zipFilePath);
 
         // 1. Pré-validação de todas as entradas antes de extrair qualquer arquivo (Fail Early)
-        var materialEntries = archive.Entries.Where(e => !e.FullName.EndsWith('/') && !e.FullName.EndsWith('\\')).ToList();
-        int totalFiles = materialEntries.Count;
+        var fileEntries = archive.Entries.Where(e => !e.FullName.EndsWith('/') && !e.FullName.EndsWith('\\')).ToList();
+        int totalFiles = fileEntries.Count;
 
         _logger.Info($"Total de arquivos catalogados no pacote .zip: {totalFiles}");
 
@@ -116,7 +116,7 @@ public sealed class ZipArchiveExtractor : IZipArchiveExtractor
 
         // Every entry is checked before anything is written, so one traversal entry aborts the
         // extraction without leaving partial output.
-        foreach (var entry in materialEntries)
+        foreach (var entry in fileEntries)
         {
             cancellationToken.ThrowIfCancellationRequested();
 
@@ -155,7 +155,7 @@ public sealed class ZipArchiveExtractor : IZipArchiveExtractor
         int extractedCount = 0;
         long extractedBytes = 0;
 
-        foreach (var entry in materialEntries)
+        foreach (var entry in fileEntries)
         {
             cancellationToken.ThrowIfCancellationRequested();
 
