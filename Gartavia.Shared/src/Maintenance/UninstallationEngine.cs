@@ -160,7 +160,7 @@ public sealed class UninstallationEngine
             }
 
             processedItems++;
-            ReportProgress(progress, processedItems, totalItems, $"Removendo atalhos do sistema...");
+            ReportProgress(progress, processedItems, totalItems, "Removendo atalhos do sistema...");
         }
 
         // -------------------------------------------------------------------------

@@ -120,7 +120,7 @@ public sealed class ZipArchiveExtractor : IZipArchiveExtractor
         {
             cancellationToken.ThrowIfCancellationRequested();
 
-            if (!Gartavia.Shared.Utilities.PathSanitizer.TryResolveSafeExtractionPath(entry.FullName, fullDestinationDir, out var _))
+            if (!PathSanitizer.TryResolveSafeExtractionPath(entry.FullName, fullDestinationDir, out _))
             {
                 string securityMsg = $"[VULNERABILIDADE DETECTADA] Entrada com tentativa de Zip Slip (Path Traversal): '{entry.FullName}'";
                 _logger.Critical(securityMsg);
@@ -160,7 +160,7 @@ public sealed class ZipArchiveExtractor : IZipArchiveExtractor
             cancellationToken.ThrowIfCancellationRequested();
 
             // Resolver caminho final seguro
-            Gartavia.Shared.Utilities.PathSanitizer.TryResolveSafeExtractionPath(entry.FullName, fullDestinationDir, out var targetPath);
+            PathSanitizer.TryResolveSafeExtractionPath(entry.FullName, fullDestinationDir, out var targetPath);
 
             string? parentDir = Path.GetDirectoryName(targetPath);
             if (!string.IsNullOrEmpty(parentDir) && !Directory.Exists(parentDir))
@@ -189,18 +189,17 @@ public sealed class ZipArchiveExtractor : IZipArchiveExtractor
 
             // Extrair o arquivo isoladamente usando ExtractToFile nativa do .NET
             bool fileExistedBefore = File.Exists(targetPath);
-            ZipFileExtensions.ExtractToFile(entry, targetPath, overwrite: true);
+            entry.ExtractToFile(targetPath, overwrite: true);
             if (!fileExistedBefore)
             {
-                var pathToDelete = targetPath;
                 _rollbackEngine?.RegisterAction(() =>
                 {
-                    if (File.Exists(pathToDelete))
+                    if (File.Exists(targetPath))
                     {
-                        File.Delete(pathToDelete);
+                        File.Delete(targetPath);
                     }
                     return Task.CompletedTask;
-                }, $"Remover arquivo extraído: {pathToDelete}");
+                }, $"Remover arquivo extraído: {targetPath}");
             }
             extractedFilesList.Add(targetPath);
             

@@ -156,7 +156,7 @@ public sealed class ShortcutManager : IShortcutManager
                 NotifyShell();
             }
 
-            return (IReadOnlyList<string>)createdShortcuts;
+            return createdShortcuts;
         }, cancellationToken);
     }
 

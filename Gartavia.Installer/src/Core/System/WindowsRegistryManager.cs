@@ -78,8 +78,7 @@ namespace Gartavia.Installer.Core.System
 
                 // The application name is used as the subkey name, so registering the same name
                 // again overwrites the values of the earlier entry instead of adding a second one.
-                var keyName = appName; // Sempre usar o nome da aplicação diretamente na chave
-                var subKeyPath = $@"{UninstallSubKeyPath}\{keyName}";
+                var subKeyPath = $@"{UninstallSubKeyPath}\{appName}";
 
                 _logger.Info($"Registrando Gartavia no Registro do Windows em: '{rootName}\\{subKeyPath}'");
 
@@ -120,7 +119,7 @@ namespace Gartavia.Installer.Core.System
                         using var removeKey = baseKey.OpenSubKey(UninstallSubKeyPath, writable: true);
                         // A missing subkey is not an error here, so running the rollback twice or
                         // after a manual removal does nothing.
-                        removeKey?.DeleteSubKeyTree(keyName, throwOnMissingSubKey: false);
+                        removeKey?.DeleteSubKeyTree(appName, throwOnMissingSubKey: false);
                         _logger.Info($"[ROLLBACK] Chave de registro removida: '{registeredKeyId}'");
                     }
                     catch (Exception ex)
