@@ -7,9 +7,9 @@ using Gartavia.Shared.Logging;
 
 namespace Gartavia.Installer.Security
 {
-    // <summary>
-    // Implementação segura e otimizada de validação de hash SHA-256.
-    // </summary>
+    /// <summary>
+    /// Implementação segura e otimizada de validação de hash SHA-256.
+    /// </summary>
     public sealed class HashValidator : IHashValidator
     {
         private readonly IStructuredLogger _logger;
@@ -19,9 +19,9 @@ namespace Gartavia.Installer.Security
             _logger = logger ?? throw new ArgumentNullException(nameof(logger));
         }
 
-        // <summary>
-        // Calcula o hash assíncrono de forma não bloqueante.
-        // </summary>
+        /// <summary>
+        /// Calcula o hash assíncrono de forma não bloqueante.
+        /// </summary>
         public async Task<string> ComputeFileSha256Async(string filePath, CancellationToken cancellationToken = default)
         {
             if (!File.Exists(filePath))
@@ -39,9 +39,9 @@ namespace Gartavia.Installer.Security
             return Convert.ToHexString(hashBytes).ToLowerInvariant();
         }
 
-        // <summary>
-        // Valida e compara o hash calculado com o esperado, ignorando maiúsculas e minúsculas.
-        // </summary>
+        /// <summary>
+        /// Valida e compara o hash calculado com o esperado, ignorando maiúsculas e minúsculas.
+        /// </summary>
         public async Task<bool> VerifyFileSha256Async(string filePath, string expectedSha256, CancellationToken cancellationToken = default)
         {
             // An empty or blank expected hash fails validation instead of skipping it.

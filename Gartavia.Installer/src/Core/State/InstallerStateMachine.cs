@@ -20,7 +20,7 @@ namespace Gartavia.Installer.Core.State
 
     /// <summary>
     /// Máquina de estados do instalador, responsável pelo avanço sequencial determinístico e claro
-    /// das etapas de onboarding, configuração e execução do instalador v4.
+    /// das etapas de onboarding, configuração e execução do instalador.
     /// </summary>
     public sealed class InstallerStateMachine
     {

@@ -1,8 +1,8 @@
 namespace Gartavia.Installer.Core.System
 {
-    // <summary>
-    // Representa o resultado da verificação estrutural de requisitos do computador do usuário.
-    // </summary>
+    /// <summary>
+    /// Representa o resultado da verificação estrutural de requisitos do computador do usuário.
+    /// </summary>
     public sealed class SystemCheckResult
     {
         public bool IsInternetAvailable { get; init; }

@@ -6,10 +6,10 @@ using Gartavia.Shared.Utilities;
 
 namespace Gartavia.Installer.UI.Controls
 {
-    // <summary>
-    // Lógica de interação do Card de Progresso de Instalação, adaptando as métricas
-    // em tempo real com base na fase de instalação atual.
-    // </summary>
+    /// <summary>
+    /// Lógica de interação do Card de Progresso de Instalação, adaptando as métricas
+    /// em tempo real com base na fase de instalação atual.
+    /// </summary>
     public partial class DualProgressCard : UserControl
     {
         public DualProgressCard()
@@ -17,9 +17,9 @@ namespace Gartavia.Installer.UI.Controls
             InitializeComponent();
         }
 
-        // <summary>
-        // Atualiza a UI com base nas métricas do relatório de progresso recebido.
-        // </summary>
+        /// <summary>
+        /// Atualiza a UI com base nas métricas do relatório de progresso recebido.
+        /// </summary>
         public void UpdateReport(InstallationProgressReport report)
         {
             if (report == null) return;

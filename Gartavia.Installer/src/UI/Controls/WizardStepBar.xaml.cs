@@ -4,10 +4,10 @@ using Gartavia.Installer.Core.State;
 
 namespace Gartavia.Installer.UI.Controls
 {
-    // <summary>
-    // Barra superior fixa do Wizard do Gartavia que sinaliza em qual etapa o usuário
-    // se encontra, prevenindo que ele se ache vagando sem orientação.
-    // </summary>
+    /// <summary>
+    /// Barra superior fixa do Wizard do Gartavia que sinaliza em qual etapa o usuário
+    /// se encontra, prevenindo que ele se ache vagando sem orientação.
+    /// </summary>
     public partial class WizardStepBar : UserControl
     {
         public static readonly DependencyProperty CurrentStepProperty =
@@ -40,9 +40,9 @@ namespace Gartavia.Installer.UI.Controls
             }
         }
 
-        // <summary>
-        // Atualiza o visual da barra com base na etapa ativa selecionada.
-        // </summary>
+        /// <summary>
+        /// Atualiza o visual da barra com base na etapa ativa selecionada.
+        /// </summary>
         public void UpdateStepVisuals(InstallerStep step)
         {
             // Seven wizard steps map onto five indicators; Location, Components and Shortcuts

@@ -4,9 +4,9 @@ using System.Windows.Data;
 
 namespace Gartavia.Installer.UI.Converters
 {
-    // <summary>
-    // Converte booleanos para Visibility. Se invert for true, converte true -> Collapsed e false -> Visible.
-    // </summary>
+    /// <summary>
+    /// Converte booleanos para Visibility. Se invert for true, converte true -> Collapsed e false -> Visible.
+    /// </summary>
     public sealed class BooleanToVisibilityConverter : IValueConverter
     {
         public bool Invert { get; set; }

@@ -4,9 +4,9 @@ using System.Windows.Data;
 
 namespace Gartavia.Installer.UI.Converters
 {
-    // <summary>
-    // Converte valores nulos ou strings vazias para Visibility.
-    // </summary>
+    /// <summary>
+    /// Converte valores nulos ou strings vazias para Visibility.
+    /// </summary>
     public sealed class NullToVisibilityConverter : IValueConverter
     {
         public bool Invert { get; set; }
